@@ -7,6 +7,9 @@ using System.Globalization;
 
 namespace NorroBex {
 
+  /// Tipo de un campo en el blob: enteros, coma fija de 16/32 bits (F16, F32, con Scale) y float IEEE-754 (F32A).
+  public enum FT { U8, I8, U16, I16, F16, U32, I32, F32, F32A }
+
   /// Campo de un layout 502: nombre, tipo en el blob y escala de los tipos en coma fija.
   public class Field {
     /// <summary>
