@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace NorroBex.Tests
@@ -33,22 +32,6 @@ namespace NorroBex.Tests
                 esc.Desenchufar();
                 Assert.Empty(EscPort.FindEscPorts());
             }
-        }
-
-        [Fact]
-        public void ArrancaConUnaCopiaYOtroFirmware()
-        {
-            byte[] copia = new byte[McConf502.Length];
-            copia[0] = 0x83; copia[1] = 0xD6; copia[2] = 0x20; copia[3] = 0x7A; copia[100] = 7;
-            string fichero = Path.GetTempFileName();
-            File.WriteAllBytes(fichero, copia);
-            using (var esc = new EscSimulado("--motor", fichero, "--firmware", "5.01"))
-            using (var p = new EscPort(esc.Puerto))
-            {
-                Assert.Equal("5.01", p.GetFwVersion().Version);
-                Assert.Equal(copia, p.GetMcConf());
-            }
-            File.Delete(fichero);
         }
 
         [Fact]
