@@ -72,7 +72,7 @@ namespace NorroBex
             try
             {
                 using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo_header.png"))
-                    if (s != null) logo.Image = Image.FromStream(s);
+                    if (s != null) using (Image img = Image.FromStream(s)) logo.Image = new Bitmap(img);
             }
             catch (Exception) { }
             var titulo = new Label
