@@ -67,7 +67,7 @@ namespace NorroBex
                 {
                     salida.Write(buf, 0, n);
                     leidos += n;
-                    // Without a Content-Length only the final 100 is reported.
+                    // Without a Content-Length only 0 and the final 100 are reported.
                     int p = total > 0 ? (int)(leidos * 100 / total) : 0;
                     if (p != ultimo && p < 100) { progreso(p); ultimo = p; }
                 }
