@@ -496,7 +496,7 @@ namespace NorroBex
             byte[] defecto = await Task.Run(delegate { return esc.GetMcConfDefault(); });
             // defectoFw stays null when the default config fails the layout check, and Identificar
             // then gets null.
-            defectoFw = Layout502.Validate(defecto, Layout502.Motor, 2211848314) == null ? Layout502.Decode(defecto, Layout502.Motor) : null;
+            defectoFw = Layout502.Validate(defecto, Layout502.Motor, Layout502.MotorSignature) == null ? Layout502.Decode(defecto, Layout502.Motor) : null;
             await LeerEstado(true);
         }
 
@@ -546,7 +546,7 @@ namespace NorroBex
             {
                 GuardarCopia(conf, "");
                 byte[] app = await Task.Run(delegate { return esc.GetAppConf(); });
-                if (Layout502.Validate(app, Layout502.App, 3264926020) == null) GuardarCopia(app, "_mando");
+                if (Layout502.Validate(app, Layout502.App, Layout502.AppSignature) == null) GuardarCopia(app, "_mando");
             }
             ActualizarBotones();
             return conf;
@@ -555,7 +555,7 @@ namespace NorroBex
         // m_invert_direction (motor) es la única diferencia que se puede cambiar.
         bool GiroInvertido(byte[] motor)
         {
-            bool invertido = motor[407] == 1;
+            bool invertido = motor[McConf502.OffsetInvertDirection] == 1;
             if (ident != null && ident.Estado == Estado.Modelo)
                 return invertido != (ident.Modelo.Motor["m_invert_direction"] == 1);
             return invertido;
@@ -599,12 +599,12 @@ namespace NorroBex
 
         async Task EscribirMando(byte[] nueva)
         {
-            string inval = Layout502.Validate(nueva, Layout502.App, 3264926020);
+            string inval = Layout502.Validate(nueva, Layout502.App, Layout502.AppSignature);
             if (inval != null) throw new EscException("Configuración del mando no válida, no se envía (" + inval + ").");
             Log("Guardando configuración del mando… NO DESCONECTE EL USB.");
             await Task.Run(delegate { esc.SetAppConf(nueva); });
             byte[] leida = await Task.Run(delegate { return esc.GetAppConf(); });
-            inval = Layout502.Validate(leida, Layout502.App, 3264926020);
+            inval = Layout502.Validate(leida, Layout502.App, Layout502.AppSignature);
             if (inval != null) throw new EscException("Tras guardar, la configuración del mando no es válida (" + inval + ").");
             Comparar(nueva, leida, Layout502.App, "mando");
         }
@@ -643,7 +643,7 @@ namespace NorroBex
             byte[] nueva = (byte[])actual.Clone();
             // XOR with 1 changes only the direction byte (0 becomes 1, 1 becomes 0); every other
             // byte stays as read.
-            nueva[407] ^= 1;
+            nueva[McConf502.OffsetInvertDirection] ^= 1;
             await EscribirMotor(nueva);
             await LeerEstado(false);
             Log("Hecho: sentido de giro " + despues.ToLower() + ".");
@@ -688,7 +688,7 @@ namespace NorroBex
                 byte[] conf = await LeerEstado(false);
                 byte[] app = await Task.Run(delegate { return esc.GetAppConf(); });
                 motor = Layout502.Decode(conf, Layout502.Motor);
-                if (Layout502.Validate(app, Layout502.App, 3264926020) == null) mando = Layout502.Decode(app, Layout502.App);
+                if (Layout502.Validate(app, Layout502.App, Layout502.AppSignature) == null) mando = Layout502.Decode(app, Layout502.App);
                 giro = GiroInvertido(conf) ? "INVERTIDO" : "NORMAL";
             });
             // motor is still null if the read inside Ejecutar failed, and then no dialog is shown.
@@ -725,7 +725,7 @@ namespace NorroBex
             byte[] app = await Task.Run(delegate { return esc.GetAppConf(); });
             // The mando config is validated before any backup or write, so an invalid one aborts
             // with nothing changed.
-            string inval = Layout502.Validate(app, Layout502.App, 3264926020);
+            string inval = Layout502.Validate(app, Layout502.App, Layout502.AppSignature);
             if (inval != null) throw new EscException("La configuración del mando del ESC no tiene el formato esperado (" + inval + ").");
 
             GuardarCopia(actual, "_antes-de-programar");
@@ -761,7 +761,7 @@ namespace NorroBex
             string nombreFichero = Path.GetFileName(fichero);
 
             // Admite cualquier copia del ESC: la del motor y las del mando (*_mando.bin).
-            bool esDelMando = Layout502.Validate(datos, Layout502.App, 3264926020) == null;
+            bool esDelMando = Layout502.Validate(datos, Layout502.App, Layout502.AppSignature) == null;
             if (!esDelMando && McConf502.Validate(datos) != null) throw new EscException("El archivo no es una copia válida.");
             // Backups are named with the UUID first (see GuardarCopia), so a renamed file or one
             // from another unit is refused.
